@@ -59,9 +59,9 @@ internal static class AudioCapture {
             long frame = 0;
 
             while (true) {
-                Array.Clear(discord); Array.Clear(localVoiceTrack); Array.Clear(remoteVoiceTrack);
+                Array.Clear(discord, 0, discord.Length); Array.Clear(localVoiceTrack, 0, localVoiceTrack.Length); Array.Clear(remoteVoiceTrack, 0, remoteVoiceTrack.Length);
                 foreach (var (mix, isMic) in mixers) {
-                    Array.Clear(mixerScratch);
+                    Array.Clear(mixerScratch, 0, mixerScratch.Length);
                     mix.Read(mixerScratch, 0, mixerScratch.Length);
                     bool publish = true;
                     if (isMic) {

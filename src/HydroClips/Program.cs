@@ -100,9 +100,8 @@ sealed class MainForm : Form
         // Closing only hides the panel unless a quit path set "quitting" first, so the tray app
         // keeps running.
         FormClosing += (_, e) => { if (!quitting) { e.Cancel = true; Hide(); } };
-        FormClosed += (_, _) => { tray.Dispose(); if (hook != nint.Zero) UnhookWindowsHookEx(hook); };
+        FormClosed += (_, _) => { tray.Dispose(); if (hook != 0) UnhookWindowsHookEx(hook); };
         Resize += (_, _) => UpdateSurfaceRegion();
-        DpiChanged += (_, _) => LayoutSurface();
         // Sets the initial clip region so only the rail area is visible from the start.
         UpdateSurfaceRegion();
     }
@@ -312,7 +311,7 @@ sealed class MainForm : Form
             // Offset 0 of the hook data is the virtual-key code; offset 8 holds the flags, where
             // 0x20 is set when Alt is down.
             var key = Marshal.ReadInt32(data);
-            var messageValue = message.ToInt32();
+            var messageValue = (int)message;
             // 0x101/0x105 are key-up and system-key-up; releasing the key re-arms its shortcut.
             if (messageValue is 0x101 or 0x105) heldKeys.Remove(key);
             if (messageValue is 0x100 or 0x104)
@@ -340,7 +339,7 @@ sealed class MainForm : Form
     /// <summary>
     /// Converts logical pixels to the window's DPI, e.g. 360 at 144 DPI becomes 540.
     /// </summary>
-    private int ScalePixels(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int ScalePixels(int value) { using var graphics = CreateGraphics(); return (int)Math.Round(value * graphics.DpiX / 96.0); }
 
     private void LayoutSurface()
     {
