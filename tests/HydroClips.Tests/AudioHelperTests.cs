@@ -6,7 +6,8 @@ namespace HydroClips.Tests;
 /// <summary>The audio helper, run as the recording service runs it: mono HydroClips.exe --audio ...</summary>
 public class AudioHelperTests
 {
-    internal static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/HydroClips/bin/Debug/net48/HydroClips.exe"));
+    internal static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+    internal static readonly string Exe = Path.Combine(Root, "src/HydroClips/bin/Debug/net48/HydroClips.exe");
     const short SystemLeft = 24575, SystemRight = -8191, MicLeft = 16383, MicRight = -16383;
 
     /// <summary>Writes a 16-bit WAV made of parts, each a duration and a constant level per channel.</summary>

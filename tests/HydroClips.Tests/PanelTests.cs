@@ -16,7 +16,7 @@ sealed class Panel : IDisposable
     public Panel()
     {
         var start = new ProcessStartInfo("mono", AudioHelperTests.Exe) { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.Environment["PATH"] = Path.GetFullPath(Path.Combine(AudioHelperTests.Exe, "../../../../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH");
+        start.Environment["PATH"] = Path.Combine(AudioHelperTests.Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
         start.Environment["XDG_CONFIG_HOME"] = Directory.CreateTempSubdirectory().FullName;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { lock (lines) if (e.Data != null) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
@@ -46,7 +46,7 @@ sealed class Panel : IDisposable
             }
     }
 
-    /// <summary>The window's width once it stops changing to something else than expected, within 5 s.</summary>
+    /// <summary>The window's width, polled until it is the expected one or 5 s have passed.</summary>
     public static int Width(int expected)
     {
         int width = 0;
