@@ -123,7 +123,9 @@ sealed class MainForm : Form
             // "pending" and the web view are only touched there.
             backend.OutputDataReceived += (_, e) => { if (e.Data is not null && !IsDisposed) BeginInvoke(() => Receive(e.Data)); };
             backend.ErrorDataReceived += (_, e) => { if (e.Data is not null) Log(e.Data); };
-            backend.Exited += (_, _) => { if (!quitting && !IsDisposed) BeginInvoke(() => tray.ShowBalloonTip(5000, "HydroClips", "Recording service stopped. Restart the app. Details are in native.log.", ToolTipIcon.Error)); };
+            // Requests still waiting fail at once, a quit's app:shutdown too, instead of waiting out
+            // their timeout.
+            backend.Exited += (_, _) => { if (!IsDisposed) BeginInvoke(() => { foreach (var promise in pending.Values) promise.TrySetException(new InvalidOperationException("Recording service unavailable.")); if (!quitting) tray.ShowBalloonTip(5000, "HydroClips", "Recording service stopped. Restart the app. Details are in native.log.", ToolTipIcon.Error); }); };
             backend.Start(); backend.BeginOutputReadLine(); backend.BeginErrorReadLine();
             // A fixed user-data folder keeps WebView2 state separate from other WebView2 apps and
             // keeps it between runs.
@@ -404,9 +406,10 @@ sealed class MainForm : Form
     private async Task StopBackend()
     {
         if (backend is null || backend.HasExited) return;
-        // Asks the backend to shut down cleanly, waiting up to 20 s. Any failure or timeout kills
-        // the whole process tree.
-        try { await Request("app:shutdown", JsonSerializer.SerializeToElement(Array.Empty<object>())); await backend.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(20)); }
+        // Asks the backend to shut down cleanly, waiting up to 20 s in all for its reply and its exit.
+        // Any failure or timeout kills the whole process tree.
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        try { await Request("app:shutdown", JsonSerializer.SerializeToElement(Array.Empty<object>())).WaitAsync(limit.Token); await backend.WaitForExitAsync(limit.Token); }
         catch { if (!backend.HasExited) backend.Kill(true); }
     }
     private static void Log(string s)
