@@ -111,7 +111,7 @@ public class AudioHelperTests
     public void PushToTalkPassesTheMicrophoneOnlyWhileItsKeyIsHeld()
     {
         var mic = Wav(48000, (3, new[] { 0.5f, 0.5f }));
-        var (samples, _) = Record("--mic --mode=push_to_talk --key=V", 1500, null, mic, () => Task.Run(() => { Thread.Sleep(400); Panel.Xdotool("keydown v sleep 0.5 keyup v"); }));
+        var (samples, _) = Record("--mic --mode=push_to_talk --key=V", 2000, null, mic, () => Task.Run(() => { Thread.Sleep(400); Panel.Xdotool("keydown v sleep 0.5 keyup v"); }));
         Assert.All(samples.Take(9600).Concat(samples.Skip(samples.Length - 9600)), s => Assert.Equal(0, s));
         // Held for half a second: 24000 frames at 48 kHz.
         Assert.InRange(samples.Count(s => Near(s, MicLeft)) / 2, 21000, 27000);
