@@ -17,7 +17,7 @@ internal static class AudioCapture {
 
     public static void Run(string[] args) {
         var devices = new List<WasapiCapture>();
-        var mixers = new List<(ISampleProvider mix, bool mic)>();
+        var sources = new List<(ISampleProvider source, bool isMic)>();
         bool system = args.Contains("--system"), mic = args.Contains("--mic"), separateTracks = args.Contains("--separate");
         string voiceMode = args.FirstOrDefault(a => a.StartsWith("--mode="))?.Split('=')[1] ?? "always";
         Enum.TryParse(args.FirstOrDefault(a => a.StartsWith("--key="))?.Split('=')[1] ?? "V", true, out Keys pttKey);
@@ -37,7 +37,7 @@ internal static class AudioCapture {
                     if (source.WaveFormat.Channels == 1) source = new MonoToStereoSampleProvider(source);
                     if (source.WaveFormat.Channels != 2) source = new MultiplexingSampleProvider(new[] { source }, 2);
                     if (source.WaveFormat.SampleRate != 48000) source = new WdlResamplingSampleProvider(source, 48000);
-                    mixers.Add((source, isMic));
+                    sources.Add((source, isMic));
                     devices.Add(device);
                     device.StartRecording();
                 } catch (Exception e) {
@@ -47,10 +47,10 @@ internal static class AudioCapture {
 
             Stream output = Console.OpenStandardOutput();
             // 960 floats hold 480 stereo samples, one 10 ms frame.
-            var discord = new float[960];
-            var localVoiceTrack = new float[960];
-            var remoteVoiceTrack = new float[960];
-            var mixerScratch = new float[960];
+            var mixTrack = new float[960];
+            var systemTrack = new float[960];
+            var micTrack = new float[960];
+            var sourceFrame = new float[960];
             // One 10 ms frame at 48 kHz is 480 samples per channel, 2 bytes each, for 2 or 6
             // interleaved channels.
             byte[] buffer10ms = new byte[separateTracks ? 480 * 6 * 2 : 480 * 2 * 2];
@@ -59,10 +59,10 @@ internal static class AudioCapture {
             long frame = 0;
 
             while (true) {
-                Array.Clear(discord, 0, discord.Length); Array.Clear(localVoiceTrack, 0, localVoiceTrack.Length); Array.Clear(remoteVoiceTrack, 0, remoteVoiceTrack.Length);
-                foreach (var (mix, isMic) in mixers) {
-                    Array.Clear(mixerScratch, 0, mixerScratch.Length);
-                    mix.Read(mixerScratch, 0, mixerScratch.Length);
+                Array.Clear(mixTrack, 0, mixTrack.Length); Array.Clear(systemTrack, 0, systemTrack.Length); Array.Clear(micTrack, 0, micTrack.Length);
+                foreach (var (source, isMic) in sources) {
+                    Array.Clear(sourceFrame, 0, sourceFrame.Length);
+                    source.Read(sourceFrame, 0, sourceFrame.Length);
                     bool publish = true;
                     if (isMic) {
                         if (voiceMode == "push_to_talk") publish = (GetAsyncKeyState((int)pttKey) & 0x8000) != 0;
@@ -71,14 +71,14 @@ internal static class AudioCapture {
                             // Voice activity: any sample above 0.02 re-arms a hold of 20 frames
                             // (200 ms), so the microphone stays open through short pauses instead
                             // of cutting between words.
-                            if (mixerScratch.Any(v => Math.Abs(v) > 0.02f)) holdRemaining = 20;
+                            if (sourceFrame.Any(v => Math.Abs(v) > 0.02f)) holdRemaining = 20;
                             publish = holdRemaining-- > 0;
                         }
                     }
                     if (publish)
-                        for (int i = 0; i < discord.Length; i++) {
-                            discord[i] += mixerScratch[i];
-                            (isMic ? remoteVoiceTrack : localVoiceTrack)[i] += mixerScratch[i];
+                        for (int i = 0; i < mixTrack.Length; i++) {
+                            mixTrack[i] += sourceFrame[i];
+                            (isMic ? micTrack : systemTrack)[i] += sourceFrame[i];
                         }
                 }
                 for (int i = 0; i < 480; i++)
@@ -86,7 +86,7 @@ internal static class AudioCapture {
                         // Channels 0-1 carry the full mix; with --separate, 2-3 carry system audio
                         // and 4-5 the microphone. Clamping before scaling keeps summed sources
                         // that exceed ±1 from wrapping when cast to short.
-                        short sample = (short)(Math.Clamp((ch < 2 ? discord : ch < 4 ? localVoiceTrack : remoteVoiceTrack)[i * 2 + ch % 2], -1f, 1f) * 32767f);
+                        short sample = (short)(Math.Clamp((ch < 2 ? mixTrack : ch < 4 ? systemTrack : micTrack)[i * 2 + ch % 2], -1f, 1f) * 32767f);
                         int offset = (i * (separateTracks ? 6 : 2) + ch) * 2;
                         // Little-endian 16-bit PCM: low byte first.
                         buffer10ms[offset] = (byte)sample; buffer10ms[offset + 1] = (byte)(sample >> 8);
